@@ -154,9 +154,9 @@ namespace CommandQueueRemastered
 
         internal MenuInputMode InputMode(LocalUser user)
         {
-            // The first view reporting a mode other than Normal decides. Destroyed views are
+            // The first view reporting a mode other than KeepNative decides. Destroyed views are
             // skipped, and with no views the result is the enum default.
-            return scoreboardViews.Where(view => view).Select(view => view.InputMode(user)).FirstOrDefault(mode => mode != MenuInputMode.Normal);
+            return scoreboardViews.Where(view => view).Select(view => view.InputMode(user)).FirstOrDefault(mode => mode != MenuInputMode.KeepNative);
         }
 
         internal bool BlocksGameplay(LocalUser user)
@@ -214,7 +214,7 @@ namespace CommandQueueRemastered
             properSave?.Dispose();
             Run.onRunStartGlobal -= OnRunStart;
             Run.onRunDestroyGlobal -= OnRunEnd;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             if (ModIcon) Destroy(ModIcon);
             if (ModIconTexture) Destroy(ModIconTexture);
             if (Instance == this) Instance = null;
