@@ -117,7 +117,6 @@ namespace StandIn
             user.hud = hud;
             hud.scoreboardPanel = Child("ScoreboardPanel", hud.gameObject);
             hud.scoreboardPanel.AddComponent<UIInputPassthrough>();
-            hud.scoreboardPanel.SetActive(false);
             var scoreboard = Child("Scoreboard", hud.scoreboardPanel);
             scoreboard.AddComponent<ScoreboardController>();
             scoreboard.AddComponent<VerticalLayoutGroup>().spacing = 4;

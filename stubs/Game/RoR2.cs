@@ -481,13 +481,12 @@ namespace RoR2.Artifacts
 
 namespace RoR2.UI
 {
-    /// <summary>Shows its scoreboard panel while the host holds the viewer's scoreboard open.</summary>
     public class HUD : MonoBehaviour
     {
         public GameObject scoreboardPanel;
         public LocalUser localUserViewer { get; internal set; }
+        /// <summary>True while the host holds the user's scoreboard open.</summary>
         public static bool IsScoreboardActive(LocalUser localUser) => localUser != null && localUser.scoreboardHeld;
-        private void Update() { if (scoreboardPanel) scoreboardPanel.SetActive(IsScoreboardActive(localUserViewer)); }
     }
 
     public class ScoreboardController : MonoBehaviour { }
