@@ -167,13 +167,12 @@ namespace StandIn
         /// <summary>The player walks away from the essence and is no longer its participant.</summary>
         public static void LeaveEssence(PickupPickerController picker) => picker.GetComponent<NetworkUIPromptController>().Leave();
 
+        /// <summary>The object at a path of names below root; a name may itself hold a slash.</summary>
         public static GameObject Find(GameObject root, string path)
         {
-            var node = root.transform;
-            foreach (var name in path.Split('/'))
-                node = node.children.FirstOrDefault(child => child.name == name)
-                    ?? throw new ArgumentException("No " + name + " under " + node.name + ".");
-            return node.gameObject;
+            var child = root.transform.children.FirstOrDefault(item => item.name == path || path.StartsWith(item.name + "/"))
+                ?? throw new ArgumentException("No " + path + " under " + root.name + ".");
+            return child.name == path ? child.gameObject : Find(child.gameObject, path.Substring(child.name.Length + 1));
         }
 
         public static Vector2 ScreenPoint(GameObject target)

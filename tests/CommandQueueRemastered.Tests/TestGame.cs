@@ -26,6 +26,12 @@ namespace CommandQueueRemastered.Tests
         public TestGame(bool player = true, Action<string> beforeLoad = null)
         {
             Directory.CreateDirectory(ConfigFolder);
+            Start(player, beforeLoad);
+        }
+
+        /// <summary>Closes the game and starts it again on the same config folder.</summary>
+        public void Start(bool player = true, Action<string> beforeLoad = null)
+        {
             Host.Start(ConfigFolder);
             beforeLoad?.Invoke(ConfigFolder);
             Plugin = Host.LoadPlugin<RemasteredPlugin>();
