@@ -429,7 +429,10 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void OnDisplayBegin(NetworkUIPromptController networkUIPromptController, LocalUser localUser, CameraRigController cameraRigController)
         {
-            panelInstance = new GameObject((panelPrefab ? panelPrefab.name : "Picker") + "(Clone)");
+            panelInstance = new GameObject((panelPrefab ? panelPrefab.name : "Picker") + "(Clone)", typeof(RectTransform));
+            var blur = new GameObject("Blur", typeof(RectTransform));
+            blur.transform.SetParent(panelInstance.transform, false);
+            blur.AddComponent<UnityEngine.UI.Image>();
         }
 
         /// <summary>Gives the option's item to the participant and closes the picker.</summary>
