@@ -66,8 +66,7 @@ namespace UnityEngine.EventSystems
 
     public abstract class BaseInputModule : MonoBehaviour
     {
-        internal int restarts;
-        public virtual void ActivateModule() => restarts++;
+        public virtual void ActivateModule() { }
         public virtual void DeactivateModule() { }
     }
 }
@@ -79,8 +78,7 @@ namespace UnityEngine.UI
         private static readonly Material defaultMaterial = new Material { name = "Default UI", shader = new Shader { name = "UI/Default" } };
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public Material materialForRendering { get; set; }
-        public virtual Material material => materialForRendering ?? defaultMaterial;
+        public virtual Material material => defaultMaterial;
         public RectTransform rectTransform => (RectTransform)transform;
     }
 
@@ -350,9 +348,7 @@ namespace TMPro
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get; set; }
         public UnityEngine.UI.Graphic placeholder { get; set; }
-        public bool isFocused { get; private set; }
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField(bool clearSelection = false) => isFocused = false;
-        public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
+        public void ActivateInputField() { }
+        public void DeactivateInputField(bool clearSelection = false) { }
     }
 }
