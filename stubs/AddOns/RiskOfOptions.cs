@@ -58,7 +58,6 @@ namespace RiskOfOptions.Options
     public class ChoiceOption : BaseOption
     {
         public ChoiceOption(ConfigEntryBase configEntry, ChoiceConfig config) : base(configEntry, config) { }
-        public string[] Choices => Enum.GetNames(Entry.SettingType);
     }
 
     public class SliderOption : BaseOption

@@ -76,7 +76,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; internal set; }
         public ConfigDescription Description { get; internal set; }
         public abstract object BoxedValue { get; set; }
-        public Type SettingType => BoxedValue.GetType();
         internal string Serialized => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
     }
 
@@ -91,7 +90,7 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                var accepted = Description?.AcceptableValues is { } range ? (T)range.Clamp(value) : value;
+                var accepted = Accept(value);
                 if (Equals(this.value, accepted)) return;
                 this.value = accepted;
                 File.Save();
@@ -100,7 +99,8 @@ namespace BepInEx.Configuration
         }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
-        internal void Load(T loaded) => value = Description?.AcceptableValues is { } range ? (T)range.Clamp(loaded) : loaded;
+        internal void Load(T loaded) => value = Accept(loaded);
+        private T Accept(T candidate) => Description?.AcceptableValues is { } range ? (T)range.Clamp(candidate) : candidate;
     }
 
     /// <summary>

@@ -24,8 +24,7 @@ namespace UnityEngine.EventSystems
 {
     public class BaseEventData
     {
-        public bool used { get; private set; }
-        public void Use() => used = true;
+        public void Use() { }
     }
 
     public class PointerEventData : BaseEventData
@@ -222,17 +221,16 @@ namespace UnityEngine.UI
                 if (rect.gameObject.GetComponent<VerticalLayoutGroup>() is { } stack) PlaceStack(rect, stack);
                 if (rect.gameObject.GetComponent<ContentSizeFitter>() is { verticalFit: ContentSizeFitter.FitMode.PreferredSize })
                     rect.sizeDelta = new Vector2(rect.sizeDelta.x, PreferredHeight(rect));
-                if (rect.gameObject.GetComponent<ScrollRect>() is { } scroll) PlaceContent(scroll);
             }
             foreach (var child in node.children.ToArray())
                 if (child.gameObject.activeSelf) Visit(child);
+            // The content is placed once its own size is laid out below.
+            if (node.gameObject.GetComponent<ScrollRect>() is { } scroll) PlaceContent(scroll);
         }
 
         internal static void PlaceContent(ScrollRect scroll)
         {
             if (!scroll.content) return;
-            if (scroll.content.gameObject.GetComponent<ContentSizeFitter>() is { verticalFit: ContentSizeFitter.FitMode.PreferredSize })
-                scroll.content.sizeDelta = new Vector2(scroll.content.sizeDelta.x, PreferredHeight(scroll.content));
             var position = scroll.content.anchoredPosition;
             scroll.content.anchoredPosition = new Vector2(position.x, (1 - scroll.verticalNormalizedPosition) * Math.Max(0, scroll.Range));
         }
