@@ -50,9 +50,10 @@ internal sealed class QueueItemButton : Button, IBeginDragHandler, IDragHandler,
 	}
 	public override void OnSelect(BaseEventData data) { base.OnSelect(data); if (owner && Item) owner.Describe(Item); }
 	/// <summary>
-	/// Only queued entries can be dragged; catalogue buttons never set wasDragged.
+	/// Only queued entries can be dragged, and only with the left button; catalogue buttons and
+	/// other buttons never set wasDragged, so their click still fires.
 	/// </summary>
-	public void OnBeginDrag(PointerEventData data) { if (Entry != null) { wasDragged = true; owner.BeginDrag(this, data); } }
+	public void OnBeginDrag(PointerEventData data) { if (Entry != null && data.button == PointerEventData.InputButton.Left) { wasDragged = true; owner.BeginDrag(this, data); } }
 	public void OnDrag(PointerEventData data) { owner.UpdateDrag(data.position); }
 	public void OnEndDrag(PointerEventData data) { owner.EndDrag(data); }
 	/// <summary>

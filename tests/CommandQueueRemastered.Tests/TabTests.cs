@@ -83,6 +83,13 @@ namespace CommandQueueRemastered.Tests
             Click(queued, "WhiteItem3", Button.Right);
             Click(queued, "WhiteItem1", Button.Right, KeyCode.LeftShift);
             Assert.Equal("WhiteItem2*1,WhiteItem1*2,WhiteItem2*10", game.Queue);
+            // A right press that moves a little before release is still a right click, not a drag.
+            var tile = Host.ScreenPoint(game.Tile(queued, "WhiteItem1"));
+            Host.PressPointer(tile, Button.Right);
+            Host.PointAt(tile + new Vector2(12, 0));
+            Host.ReleasePointer();
+            Host.Wait(.3f);
+            Assert.Equal("WhiteItem2*1,WhiteItem1*1,WhiteItem2*10", game.Queue);
             Click(queued, "WhiteItem1", Button.Right, KeyCode.LeftControl);
             Assert.Equal("WhiteItem2*11", game.Queue);
 
