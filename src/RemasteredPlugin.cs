@@ -244,11 +244,11 @@ namespace CommandQueueRemastered
             if (options.Any(option => ItemGroups.GroupOfTier(option.Tier) == "Void")) LogInfo("Void command essence: source tier=" + (sourceTier ?? "not received") + "; option tiers=" + string.Join(",", options.Select(option => option.Tier).Where(tier => tier != null).Distinct()) + "; queue choice=" + (selected < 0 ? "manual menu" : options[selected].Pickup + " (" + options[selected].Tier + ")") + ".");
             if (selected < 0) return false;
 
-            var option2 = options[selected];
+            var selectedOption = options[selected];
             bool exclusive = CommandSelection.IsExclusiveEssence(options, ItemGroups.IsExclusivePickup);
             // The queue entry is captured now so the delayed submit can confirm the same entry is
             // still at the head of the queue.
-            int plannedHead = SelectionHead(options, option2.Tier);
+            int plannedHead = SelectionHead(options, selectedOption.Tier);
             var plannedEntry = plannedHead < 0 ? null : Queue.Entries[plannedHead];
             var behavior = SelectionBehavior(picker.options[selected].pickup);
             // The picker is marked pending before the coroutine starts, so another display call in
@@ -257,7 +257,7 @@ namespace CommandQueueRemastered
             pendingSelections.Add(picker);
             try
             {
-                StartCoroutine(SubmitNextFrame(picker, selected, option2.Pickup, option2.Tier, user, prompt, camera, behavior, exclusive, plannedEntry));
+                StartCoroutine(SubmitNextFrame(picker, selected, selectedOption.Pickup, selectedOption.Tier, user, prompt, camera, behavior, exclusive, plannedEntry));
             }
             catch
             {

@@ -9,13 +9,13 @@ namespace CommandQueueRemastered.Core {
 /// </summary>
 public static class ButtonBufferAccess {
 	public static Action<T> CreateReleaseAction<T>() where T : class {
-		FieldInfo volumes = typeof(T).GetField("buttonBuffers",
+		FieldInfo buttonBuffers = typeof(T).GetField("buttonBuffers",
 			BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
 		// Value-type layout is required because the IL takes field addresses and writes into them
 		// in place; a reference type would need different opcodes.
-		if (volumes == null || !volumes.FieldType.IsValueType)
+		if (buttonBuffers == null || !buttonBuffers.FieldType.IsValueType)
 			throw new InvalidOperationException("Unsupported gameplay buttonBuffers layout.");
-		FieldInfo[] buffers = volumes.FieldType.GetFields(
+		FieldInfo[] buffers = buttonBuffers.FieldType.GetFields(
 			BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
 		if (buffers.Length == 0)
 			throw new InvalidOperationException("No gameplay button buffers found.");
@@ -40,7 +40,7 @@ public static class ButtonBufferAccess {
 			// Ldflda chains load addresses so the store lands in the object's own struct rather
 			// than a copy.
 			code.Emit(OpCodes.Ldarg_0);
-			code.Emit(OpCodes.Ldflda, volumes);
+			code.Emit(OpCodes.Ldflda, buttonBuffers);
 			code.Emit(OpCodes.Ldflda, buffer);
 			code.Emit(OpCodes.Ldc_I4_0);
 			code.Emit(OpCodes.Stfld, release);
