@@ -112,7 +112,7 @@ namespace CommandQueueRemastered
                 OptionalOptions.Register(this);
                 properSave = new ProperSaveAdapter(this);
                 properSave.Initialize();
-                Logger.LogInfo("CommandQueue Remastered 0.3.4 initialized. Interface: game scoreboard. Game: " + Application.version + ".");
+                Logger.LogInfo(Name + " " + Version + " initialized. Interface: game scoreboard. Game: " + Application.version + ".");
             }
             catch (Exception error)
             {

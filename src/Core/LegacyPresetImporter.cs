@@ -35,7 +35,7 @@ public static class LegacyPresetImporter {
 				// Counts above 999 are split into stacks; for example 2500 becomes 999, 999 and
 				// 502.
 				while (count > 0) {
-					int next = Math.Min(count, 999);
+					int next = Math.Min(count, QueueState.MaxCount);
 					document.Queue.Add(new QueueEntry(value[0], next));
 					count -= next;
 				}

@@ -172,7 +172,7 @@ internal sealed class ScoreboardQueueUI : MonoBehaviour
             queueView = true;
             ApplyVisibility();
         }), .17f, 0, .42f, 1);
-        var title = Label(toolbar, "CommandQueue Remastered 0.3.4", 18);
+        var title = Label(toolbar, RemasteredPlugin.Name + " " + RemasteredPlugin.Version, 18);
         title.alignment = TextAlignmentOptions.MidlineLeft;
         Place(title.rectTransform, .44f, 0, 1, 1);
 
@@ -234,14 +234,14 @@ internal sealed class ScoreboardQueueUI : MonoBehaviour
         queueScroll.viewport.offsetMin = Vector2.zero;
 
         shortcutHelp = Rect("Queue shortcuts", panel);
-        var clickHelp = Label(shortcutHelp, "Left-click: +1  |  Shift-left: +10  |  Ctrl-left: add to front\nRight-click: -1  |  Shift-right: -10  |  Ctrl-right: remove stack", 14);
+        var clickHelp = Label(shortcutHelp, QueueInteraction.ClickHelp + "\n" + QueueInteraction.RemoveHelp, 14);
         shortcutClickHelp = clickHelp;
         Place(clickHelp.rectTransform, 0, 0, .6f, 1);
         clickHelp.enableWordWrapping = false;
         clickHelp.enableAutoSizing = true;
         clickHelp.fontSizeMin = 12;
         clickHelp.fontSizeMax = 14;
-        var dragHelp = Label(shortcutHelp, "Drag: whole stack  |  Shift-drag: half  |  Ctrl-drag: one", 14);
+        var dragHelp = Label(shortcutHelp, QueueInteraction.DragHelp, 14);
         Place(dragHelp.rectTransform, .61f, .5f, 1, 1);
         dragHelp.alignment = TextAlignmentOptions.TopRight;
         dragHelp.enableWordWrapping = false;
@@ -671,7 +671,7 @@ internal sealed class ScoreboardQueueUI : MonoBehaviour
         // The tile size is 51.2 px times ItemScale. The 16 px is the grid's left and right
         // padding, and 7 px is the spacing. At scale 1 in a 600 px viewport, (600 - 16) / 58.2 =
         // 10.03, which gives 10 columns, and the result is never fewer than 1.
-        var itemSize = 51.2f * plugin.ItemScale.Value;
+        var itemSize = RemasteredPlugin.ItemIconBaseSize * plugin.ItemScale.Value;
         itemGrid.cellSize = Vector2.one * itemSize;
         itemGrid.constraintCount = Math.Max(1, (int)((itemScroll!.viewport.rect.width - 16) / (itemSize + 7)));
         var queueGrid = queueContent!.GetComponent<GridLayoutGroup>();
@@ -731,7 +731,7 @@ internal sealed class ScoreboardQueueUI : MonoBehaviour
     /// </summary>
     private void UpdateQueueLayout()
     {
-        var itemSize = 51.2f * plugin!.ItemScale.Value;
+        var itemSize = RemasteredPlugin.ItemIconBaseSize * plugin!.ItemScale.Value;
         var queueMin = .880f - (2 * itemSize + 7 + 16) / panel!.rect.height;
         Place(queueScroll!.GetComponent<RectTransform>(), .010f, queueMin, .680f, .880f);
         var helpHeight = Mathf.Ceil(shortcutClickHelp!.preferredHeight);
@@ -742,7 +742,7 @@ internal sealed class ScoreboardQueueUI : MonoBehaviour
     private QueueItemButton CreateTile(RectTransform parent, ItemDef item, QueueEntry? entry)
     {
         var rect = Rect("Item " + item.name, parent);
-        rect.sizeDelta = Vector2.one * (51.2f * plugin!.ItemScale.Value);
+        rect.sizeDelta = Vector2.one * (RemasteredPlugin.ItemIconBaseSize * plugin!.ItemScale.Value);
         var background = rect.gameObject.AddComponent<Image>();
         background.color = new(.12f, .15f, .21f, 1);
         var tile = rect.gameObject.AddComponent<QueueItemButton>();
@@ -1270,7 +1270,7 @@ internal sealed class ScoreboardQueueUI : MonoBehaviour
     {
         var rect = Rect(text, parent);
         var image = rect.gameObject.AddComponent<Image>();
-        image.color = new(.16f, .19f, .24f, 1);
+        image.color = NeutralActionColor;
         var button = presetRow ? rect.gameObject.AddComponent<PresetRowButton>() : rect.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
         // Wrapped in a lambda so that the Action passed in can be an instance method or a closure.

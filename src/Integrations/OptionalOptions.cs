@@ -57,7 +57,7 @@ namespace CommandQueueRemastered.Integrations {
                 // and display name that group these options under one mod.
                 MethodInfo add = manager.GetMethod("AddOption", new[] { assembly.GetType("RiskOfOptions.Options.BaseOption", true), typeof(string), typeof(string) });
                 if (add == null) throw new MissingMethodException(manager.FullName, "AddOption");
-                add.Invoke(null, new[] { option, "local.commandqueue.remastered", "CommandQueue Remastered" });
+                add.Invoke(null, new[] { option, RemasteredPlugin.Guid, RemasteredPlugin.Name });
                 plugin.LogInfo($"RiskOfOptions registered {entry.Definition.Key}.");
             } catch (Exception exception) {
                 plugin.LogError($"RiskOfOptions registration failed for {entry.Definition.Key}", exception);
@@ -89,7 +89,7 @@ namespace CommandQueueRemastered.Integrations {
                 Type manager = assembly.GetType("RiskOfOptions.ModSettingsManager", true);
                 MethodInfo register = manager.GetMethod("SetModIcon", new[] { typeof(Sprite), typeof(string), typeof(string) });
                 if (register == null) throw new MissingMethodException(manager.FullName, "SetModIcon");
-                register.Invoke(null, new object[] { plugin.ModIcon, "local.commandqueue.remastered", "CommandQueue Remastered" });
+                register.Invoke(null, new object[] { plugin.ModIcon, RemasteredPlugin.Guid, RemasteredPlugin.Name });
                 plugin.LogInfo("RiskOfOptions mod icon registered.");
             } catch (Exception exception) {
                 plugin.LogError("RiskOfOptions mod icon registration failed", exception);
