@@ -218,13 +218,11 @@ namespace CommandQueueRemastered.Core
                 Changed?.Invoke();
                 return;
             }
-            string pickup = entries[index].Pickup;
             var entry = entries[index];
-            int remaining = entry.Count -= 1;
-            if (remaining == 0) entries.RemoveAt(index);
+            if (--entry.Count == 0) entries.RemoveAt(index);
             // The consumed unit goes back at the end; Normalize may merge it into an earlier row
             // of this pickup.
-            if (IsRepeated(tier)) entries.Add(new QueueEntry(pickup, 1));
+            if (IsRepeated(tier)) entries.Add(new QueueEntry(entry.Pickup, 1));
             Normalize();
             NotifyChanged();
         }
