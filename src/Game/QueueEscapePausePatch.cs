@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using RoR2;
 
@@ -9,7 +10,7 @@ namespace CommandQueueRemastered.Game {
     /// </summary>
     [HarmonyPatch]
     internal static class QueueEscapePausePatch {
-        private static IEnumerable<System.Reflection.MethodBase> TargetMethods() {
+        private static IEnumerable<MethodBase> TargetMethods() {
             yield return AccessTools.DeclaredMethod(typeof(PauseManager), "TogglePauseScreen");
             yield return AccessTools.DeclaredMethod(typeof(PauseManager), "OpenMinimalPauseScreen");
             yield return AccessTools.DeclaredMethod(typeof(PauseManager), "ClosePauseScreen");

@@ -965,8 +965,8 @@ internal sealed class ScoreboardQueueUI : MonoBehaviour
             var total = entries.Sum(entry => (long)entry.Count);
             if (total == 0) continue;
 
-            var tier = RoR2.ItemTierCatalog.GetItemTierDef(ItemGroups.Definition(entries[0].Pickup).tier);
-            var color = tier ? RoR2.ColorCatalog.GetColorHexString(tier.colorIndex) : "FFFFFF";
+            var tier = ItemTierCatalog.GetItemTierDef(ItemGroups.Definition(entries[0].Pickup).tier);
+            var color = tier ? ColorCatalog.GetColorHexString(tier.colorIndex) : "FFFFFF";
             pieces.Add("<color=#" + color + ">" + total + "</color>");
         }
 

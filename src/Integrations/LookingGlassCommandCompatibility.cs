@@ -1,11 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using RoR2;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace CommandQueueRemastered.Integrations {
     /// <summary>
@@ -41,7 +41,7 @@ namespace CommandQueueRemastered.Integrations {
             }
         }
 
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> GuardMissingPanel(System.Collections.Generic.IEnumerable<CodeInstruction> instructions, ILGenerator generator) {
+        private static IEnumerable<CodeInstruction> GuardMissingPanel(IEnumerable<CodeInstruction> instructions, ILGenerator generator) {
             var code = instructions.ToList();
             // The guard goes right before the first load of panelInstance, which must be read from
             // the picker argument and come after the delegate Invoke, so the original callback
@@ -54,13 +54,11 @@ namespace CommandQueueRemastered.Integrations {
                 throw new InvalidOperationException("LookingGlass Command panel IL differs from the supported layout.");
             }
             int start = panelUse - 1;
-            // Labels are created through reflection on the generator instead of a direct call.
-            Label normalPath = (Label)typeof(ILGenerator).GetMethod("DefineLabel").Invoke(generator, null);
-            FieldInfo labels = typeof(CodeInstruction).GetField("labels");
+            Label normalPath = generator.DefineLabel();
             var normalStart = new CodeInstruction(OpCodes.Ldarg_2);
-            var existingLabels = (System.Collections.IList)labels.GetValue(code[start]);
-            var duplicatedLabels = (System.Collections.IList)labels.GetValue(normalStart);
-            foreach (object label in existingLabels) duplicatedLabels.Add(label);
+            var existingLabels = code[start].labels;
+            var duplicatedLabels = normalStart.labels;
+            foreach (Label label in existingLabels) duplicatedLabels.Add(label);
             // Jumps that targeted the old first instruction move to the inserted ldarg.2 so they
             // also pass through the guard, while the old instruction keeps only the label used for
             // the normal path.
